@@ -1,5 +1,5 @@
 #nullable disable
-using CadDash.SignItems;
+using static CadDash.SignItems;
 
 namespace CadDash
 {

@@ -8,7 +8,7 @@ using Exception = System.Exception;
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using CadDash.SignItems;
+using static CadDash.SignItems;
 using System.IO;
 using System.Linq;
 using CadDash.Properties;

@@ -1,7 +1,7 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows.Controls;
-using RoadLineItems;
+using static CadDash.RoadLineItems;
 
 namespace CadDash
 {
