@@ -192,7 +192,8 @@ namespace CadDash
             if (!layerTable.Has(layerName))
             {
                 // If layer doesn't exist, add new layer to Layer Table
-                layerTable.UpgradeOpen();
+                // Still open for write when an earlier call in this transaction added a layer.
+                if (!layerTable.IsWriteEnabled) layerTable.UpgradeOpen();
                 // A new layer takes the default layer properties.
                 LayerTableRecord layerTableRecord = new LayerTableRecord
                 {
@@ -260,8 +261,9 @@ namespace CadDash
                 if (entity == null) continue;
 
                 // Get the entity's extents and check for intersection with the origin region
-                Extents3d extents = entity.GeometricExtents;
-                if (ExtentsIntersect(extents, originExtents))
+                // (Bounds is null for an entity without extents, such as empty text: it is skipped)
+                Extents3d? extents = entity.Bounds;
+                if (extents.HasValue && ExtentsIntersect(extents.Value, originExtents))
                     result.Add(entity);
             }
 

@@ -116,7 +116,8 @@ namespace CadDash
                         //OpenMode.ForRead because we are upgrading it in the following lines anyway
                         if (attRef != null)
                         {
-                            attRef.UpgradeOpen();
+                            // A later Update in the same transaction finds it open for write already.
+                            if (!attRef.IsWriteEnabled) attRef.UpgradeOpen();
 
                             //get id of the other attribute
                             var sourceId = _attributes[attRef.ObjectId];

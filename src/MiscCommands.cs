@@ -104,7 +104,7 @@ namespace CadDash
 				ObjectIdCollection objectIdCollection = new ObjectIdCollection();
 				objectIdCollection.Add(blockTable[internalBlockName]);
 				IdMapping idMapping = new IdMapping();
-				destDb.WblockCloneObjects(objectIdCollection, destDb.BlockTableId, idMapping, DuplicateRecordCloning.Replace, false);
+				database.WblockCloneObjects(objectIdCollection, destDb.BlockTableId, idMapping, DuplicateRecordCloning.Replace, false);
 				// IdMapping maps the source id to the id of its clone in destDb.
 				return idMapping[blockTable[internalBlockName]].Value;
 			}

@@ -102,6 +102,8 @@ namespace CadDash.Tests
             Cad.InCommand("", tr => SignCommandUtilites.GetSignTopPoint(hung, tr, out top));
             Cad.InCommand($"{top.X},{top.Y}\n0\n", tr => SignCommandUtilites.PlaceSignUsingJig(new Scale3d(1), curve, tr));
             Cad.InCommand("20,10\n0\n", tr => SignCommandUtilites.PlaceSignUsingJig(new Scale3d(1), curve, tr));
+            // An entity without extents (empty text) in the same space is passed over.
+            Cad.InCommand("", tr => CommandUtilites.AddEntityToModelSpace(new DBText(), tr));
             string desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
             Directory.CreateDirectory(desktop);
 

@@ -30,11 +30,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
             TextStyleId = database.Textstyle;
         }
 
-        /// <summary>Without fonts the box is estimated: each character as wide as the height.</summary>
+        /// <summary>Without fonts the box is estimated: each character as wide as the height. Empty text has none.</summary>
         public override Extents3d GeometricExtents
         {
             get
             {
+                if (TextString.Length == 0)
+                    throw new Runtime.Exception("eInvalidExtents");
                 double w = Height * TextString.Length, h = Height;
                 // Aligned text hangs from its alignment point: centred, right-aligned, middle or top.
                 bool left = HorizontalMode == TextHorizontalMode.TextLeft, aligned = !left || VerticalMode != TextVerticalMode.TextBase;
@@ -104,15 +106,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Matrix3d.Displacement(Position.GetAsVector()) * Matrix3d.Rotation(Rotation, Normal, Point3d.Origin) *
             Matrix3d.Scale(ScaleFactors.X, ScaleFactors.Y, ScaleFactors.Z) * Matrix3d.Displacement(-(Definition?.Origin ?? Point3d.Origin).GetAsVector());
 
-        /// <summary>The definition's entities (constant attributes drawn, the others not) through the block transform, with the attributes.</summary>
+        /// <summary>The definition's entities (constant attributes drawn, the others not) through the block transform, with the attributes; parts without extents don't count.</summary>
         public override Extents3d GeometricExtents
         {
             get
             {
                 Matrix3d transform = BlockTransform;
                 return Box(Definition.Select(id => id.Object).OfType<Entity>().Where(e => !(e is AttributeDefinition a) || a.Constant)
-                    .Select(e => { Extents3d box = e.GeometricExtents; box.TransformBy(transform); return box; })
-                    .Concat(attributes.Select(id => ((Entity)id.Object).GeometricExtents)).SelectMany(box => new[] { box.MinPoint, box.MaxPoint }));
+                    .Select(e => e.Bounds).Where(box => box.HasValue).Select(box => { Extents3d b = box.Value; b.TransformBy(transform); return b; })
+                    .Concat(attributes.Select(id => ((Entity)id.Object).Bounds).Where(box => box.HasValue).Select(box => box.Value))
+                    .SelectMany(box => new[] { box.MinPoint, box.MaxPoint }));
             }
         }
 

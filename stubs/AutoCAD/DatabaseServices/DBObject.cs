@@ -62,9 +62,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Handle Handle => new Handle(handle);
         public ObjectId ExtensionDictionary { get; internal set; }
         public bool IsErased => erased;
-        /// <summary>Open modes aren't tracked here: every object can be changed.</summary>
-        public void UpgradeOpen() { }
-        public void DowngradeOpen() { }
+        /// <summary>Only the open mode is tracked (set by opening for write or upgrading, cleared when the transaction ends): every object can be changed.</summary>
+        public bool IsWriteEnabled { get; internal set; }
+        /// <summary>Throws for an object that is open for write already, as AutoCAD does.</summary>
+        public void UpgradeOpen() => IsWriteEnabled = IsWriteEnabled ? throw new Runtime.Exception("eWasOpenForWrite") : true;
+        public void DowngradeOpen() => IsWriteEnabled = false;
 
         /// <summary>Needs the object in a database; an existing dictionary is kept.</summary>
         public void CreateExtensionDictionary()
@@ -119,7 +121,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             DBObject copy = Snapshot();
             copy.db = null;
             copy.handle = 0;
-            copy.erased = false;
+            copy.erased = copy.IsWriteEnabled = false;
             copy.OwnerId = copy.ExtensionDictionary = ObjectId.Null;
             return copy;
         }
@@ -132,6 +134,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         /// <summary>The box around the entity; an entity without geometry has none.</summary>
         public virtual Extents3d GeometricExtents => throw new Runtime.Exception("eInvalidExtents");
+
+        /// <summary>The box, or null where GeometricExtents throws.</summary>
+        public Extents3d? Bounds
+        {
+            get
+            {
+                try { return GeometricExtents; }
+                catch (Runtime.Exception) { return null; }
+            }
+        }
 
         public void SetDatabaseDefaults() => SetDatabaseDefaults(HostApplicationServices.WorkingDatabase);
 

@@ -139,15 +139,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return block.ObjectId;
         }
 
-        /// <summary>Copies block definitions (or entities, into the owner block) of another database into this one.</summary>
+        /// <summary>Copies block definitions (or entities, into the owner block) of this database into the database that holds the owner id.</summary>
         public void WblockCloneObjects(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping, DuplicateRecordCloning cloning, bool deferTranslation)
         {
             foreach (ObjectId source in identifiers)
             {
+                if (source.Database != this)
+                    throw new Runtime.Exception("eWrongDatabase");
                 if (source.Object is BlockTableRecord block)
-                    CopyBlock(block, cloning, mapping);
+                    id.Database.CopyBlock(block, cloning, mapping);
                 else
-                    CopyEntity((Entity)source.Object, (BlockTableRecord)id.Object, mapping);
+                    id.Database.CopyEntity((Entity)source.Object, (BlockTableRecord)id.Object, mapping);
             }
         }
 
@@ -292,6 +294,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly TransactionManager manager;
         private Database.State state;
+        private readonly List<DBObject> opened = new List<DBObject>();
 
         internal Transaction(TransactionManager manager, Database.State state)
         {
@@ -307,19 +310,27 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 throw new Runtime.Exception("eNullObjectId");
             if (!id.IsValid || (id.IsErased && !openErased))
                 throw new Runtime.Exception("eWasErased");
+            // An object opened for write stays so until the transaction ends, whatever mode it is opened in again.
+            id.Object.IsWriteEnabled |= mode == OpenMode.ForWrite;
+            opened.Add(id.Object);
             return id.Object;
         }
 
         /// <summary>AppendEntity, Add, SetAt and AppendAttribute put objects in the database already; an abort takes them out.</summary>
         public void AddNewlyCreatedDBObject(DBObject obj, bool add) { }
 
-        public void Commit() => manager.End(this, state = null);
+        public void Commit()
+        {
+            manager.End(this, state = null);
+            opened.ForEach(o => o.IsWriteEnabled = false);
+        }
 
         /// <summary>Undoes everything done since the transaction started.</summary>
         public void Abort()
         {
             manager.End(this, state);
             state = null;
+            opened.ForEach(o => o.IsWriteEnabled = false);
         }
 
         public void Dispose() => Abort();
