@@ -7,6 +7,7 @@ using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Exception = System.Exception;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Windows;
 using static CadDash.SignItems;
 using System.IO;
@@ -69,7 +70,7 @@ namespace CadDash
                     if (commaIdx > 1)
                     {
                         string ltName = line.Substring(1, commaIdx - 1).Trim();
-                        if (double.TryParse(line.Substring(commaIdx + 1).Trim(), out double res))
+                        if (double.TryParse(line.Substring(commaIdx + 1).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double res))
                         {
                             ret[ltName] = res;
                         }

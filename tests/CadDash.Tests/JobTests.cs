@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -163,6 +164,11 @@ namespace CadDash.Tests
             }
             Assert.Equal(0.15, widths["921_Pidevjoon"]);
             Assert.False(widths.ContainsKey("Abijoon"));
+            // The file's dotted widths read the same where the culture has a decimal comma and a dot between thousands.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { Assert.Equal(0.15, RoadMarkingCommands.LoadLineWidths(Settings.Default.LineWidthFilePath)["921_Pidevjoon"]); }
+            finally { CultureInfo.CurrentCulture = culture; }
             // Half of both widths is added on the side of the offset.
             Assert.Equal(-0.175, RoadMarkingCommands.CalculateAdjustedLineOffset("921_Pidevjoon", "922A_Katkendjoon", -0.05), 9);
         }
