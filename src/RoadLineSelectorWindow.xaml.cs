@@ -52,8 +52,8 @@ namespace CadDash
                 InitializeComponent();
             });
 
-            this.DataContext = this;
             this.RoadLineItems = new ObservableCollection<RoadLineItem>(CadDash.RoadLineItems.GetRoadLineItems(CadDash.Properties.Settings.Default.LineTypeFilePath));
+            this.DataContext = this;
 
             var width = System.Windows.SystemParameters.PrimaryScreenWidth;
             var height = System.Windows.SystemParameters.PrimaryScreenHeight;

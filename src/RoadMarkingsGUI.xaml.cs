@@ -29,10 +29,10 @@ namespace CadDash
         public RoadMarkingsGUI()
         {
             UiUtilities.WithPluginCulture(() => InitializeComponent());
-            this.DataContext = this;
 
             string lineTypeFilePath = Properties.Settings.Default.LineTypeFilePath;
             RoadLineItems = new ObservableCollection<RoadLineItem>(CadDash.RoadLineItems.GetRoadLineItems(lineTypeFilePath));
+            this.DataContext = this;
 
             if (RoadLineItems.Count == 0)
             {

@@ -37,8 +37,8 @@ namespace CadDash
         {
             UiUtilities.WithPluginCulture(() => { InitializeComponent(); });
 
-            DataContext = this;
             Categories = new ObservableCollection<SignItems.SubCategory>(SignItems.GetSignCategories(null, null));
+            DataContext = this;
 
             if (Categories.Count == 0)
             {
