@@ -77,6 +77,7 @@ namespace CadDash
 				PromptResult promptResult = Active.Editor.Drag(blockReferenceJig);
 				if (promptResult.Status != PromptStatus.OK)
 				{
+					blockReference.Dispose();
 					return;
 				}
 				blockReferenceJig.State = CustomJig.BlockReferenceJig.JigState.Rotation;
@@ -84,6 +85,10 @@ namespace CadDash
 				if (promptResult.Status == PromptStatus.OK)
 				{
 					CommandUtilites.AddEntityToCurrentSpace(blockReference, tr);
+				}
+				else
+				{
+					blockReference.Dispose();
 				}
 			});
 		}

@@ -327,6 +327,8 @@ namespace CadDash
             // Only the first exploded entity is kept, so a text block must have its text as its
             // first entity, and the block must not explode to nothing.
             Entity textEntity = (Entity)explodedEntities[0];
+            for (int i = 1; i < explodedEntities.Count; i++)
+                explodedEntities[i].Dispose();
             CommandUtilites.AddEntityToCurrentSpace(textEntity, tr);
             CommandUtilites.PutOnLayer(textEntity, Settings.Default.SignLayer, tr);
             CommandUtilites.AddXrecord(textEntity, "Type", Constants.SignCategories[signElement.Category].Identifer, tr);

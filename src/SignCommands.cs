@@ -231,7 +231,7 @@ namespace CadDash
             Active.UsingLockedTransaction(transaction =>
             {
                 Matrix3d ucs = Active.Editor.CurrentUserCoordinateSystem;
-                Autodesk.AutoCAD.DatabaseServices.Line line = new Autodesk.AutoCAD.DatabaseServices.Line();
+                using Autodesk.AutoCAD.DatabaseServices.Line line = new Autodesk.AutoCAD.DatabaseServices.Line();
                 // The picked point is in UCS coordinates. Transforming it gives the WCS point that
                 // database entities need.
                 line.StartPoint = ppr.Value.TransformBy(ucs);
