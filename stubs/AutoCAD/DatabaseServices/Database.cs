@@ -294,7 +294,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly TransactionManager manager;
         private Database.State state;
-        private readonly List<DBObject> opened = new List<DBObject>();
+        private readonly HashSet<DBObject> opened = new HashSet<DBObject>();
 
         internal Transaction(TransactionManager manager, Database.State state)
         {
@@ -319,18 +319,21 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>AppendEntity, Add, SetAt and AppendAttribute put objects in the database already; an abort takes them out.</summary>
         public void AddNewlyCreatedDBObject(DBObject obj, bool add) { }
 
-        public void Commit()
-        {
-            manager.End(this, state = null);
-            opened.ForEach(o => o.IsWriteEnabled = false);
-        }
+        public void Commit() => End(state = null);
 
         /// <summary>Undoes everything done since the transaction started.</summary>
         public void Abort()
         {
-            manager.End(this, state);
+            End(state);
             state = null;
-            opened.ForEach(o => o.IsWriteEnabled = false);
+        }
+
+        /// <summary>Ends the transaction (undoing what it did, given the state it started from) and closes what it opened.</summary>
+        private void End(Database.State undo)
+        {
+            manager.End(this, undo);
+            foreach (DBObject obj in opened)
+                obj.IsWriteEnabled = false;
         }
 
         public void Dispose() => Abort();
