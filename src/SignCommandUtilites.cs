@@ -10,7 +10,7 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Windows;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
-using Section = Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.EditorInput;
 using CadDash.Properties;
 
 namespace CadDash
@@ -177,14 +177,14 @@ namespace CadDash
             jig.AngleOffset = Math.PI / 2;
             // Each failed or cancelled drag throws TransactionAbortedException so the caller's
             // transaction is rolled back, including the reference already added to the space.
-            if (Active.Editor.Drag(jig).Status != Section.PromptStatus.OK)
+            if (Active.Editor.Drag(jig).Status != PromptStatus.OK)
             {
                 throw new TransactionAbortedException("Couldn't set sign post position");
             }
             // The first drag fixes the position and the second, in rotation state, fixes the
             // angle, so the order matters.
             jig.State = CustomJig.BlockReferenceJig.JigState.Rotation;
-            if (Active.Editor.Drag(jig).Status != Section.PromptStatus.OK)
+            if (Active.Editor.Drag(jig).Status != PromptStatus.OK)
             {
                 throw new TransactionAbortedException("Couldn't set sign post rotation");
             }
@@ -213,7 +213,7 @@ namespace CadDash
             // Ready jig and place it on current position of sign
             CustomJig.AddSignJig jig = new CustomJig.AddSignJig(signBlockRef, postReference, tr, attributeReferenceMapping);
 
-            if (Active.Editor.Drag(jig).Status != Section.PromptStatus.OK)
+            if (Active.Editor.Drag(jig).Status != PromptStatus.OK)
             {
                 throw new TransactionAbortedException("Couldn't set sign position");
             }
@@ -243,12 +243,12 @@ namespace CadDash
             CustomJig.BlockReferenceJig jig = new CustomJig.BlockReferenceJig(signBlockRef, tr, attributeReferenceMapping);
             jig.PointMessage = "\nSpecify sign position";
             jig.RotateMessage = "\nSpecify sign rotation";
-            if (Active.Editor.Drag(jig).Status != Section.PromptStatus.OK)
+            if (Active.Editor.Drag(jig).Status != PromptStatus.OK)
             {
                 throw new TransactionAbortedException("Couldn't set sign position");
             }
             jig.State = CustomJig.BlockReferenceJig.JigState.Rotation;
-            if (Active.Editor.Drag(jig).Status != Section.PromptStatus.OK)
+            if (Active.Editor.Drag(jig).Status != PromptStatus.OK)
             {
                 throw new TransactionAbortedException("Couldn't set sign rotation");
             }
@@ -272,7 +272,7 @@ namespace CadDash
             // Ready jig and place it on current position of marker post
             CustomJig.BlockReferenceJig jig = new CustomJig.BlockReferenceJig(signBlockRef, tr, attributeReferenceMapping);
             jig.PointMessage = "\nSpecify marker post position";
-            if (Active.Editor.Drag(jig).Status != Section.PromptStatus.OK)
+            if (Active.Editor.Drag(jig).Status != PromptStatus.OK)
             {
                 throw new TransactionAbortedException("Couldn't set marker post position");
             }
@@ -296,7 +296,7 @@ namespace CadDash
             // Ready jig and place it on current position of sign element
             CustomJig.BlockReferenceJig jig = new CustomJig.BlockReferenceJig(signBlockRef, tr , attributeReferenceMapping);
             jig.PointMessage = "\nSpecify sign element position";
-            if (Active.Editor.Drag(jig).Status != Section.PromptStatus.OK)
+            if (Active.Editor.Drag(jig).Status != PromptStatus.OK)
             {
                 throw new TransactionAbortedException("Couldn't set sign position");
             }
@@ -316,7 +316,7 @@ namespace CadDash
             CustomJig.BlockReferenceJig jig = new CustomJig.BlockReferenceJig(signTextBlockRef, tr, attributeReferenceMapping);
             jig.PointMessage = "\nSpecify text position";
             jig.RotateMessage = "\nSpecify text rotation";
-            if (Active.Editor.Drag(jig).Status != Section.PromptStatus.OK)
+            if (Active.Editor.Drag(jig).Status != PromptStatus.OK)
             {
                 throw new TransactionAbortedException("Couldn't set text position");
             }
