@@ -57,7 +57,7 @@ namespace CadDash
                 {
                     ObjectId currentSpaceId = Active.Database.CurrentSpaceId;
                     // If opening the block table record fails, fall back to the drawing units.
-                    if ((tr.GetObject(currentSpaceId, OpenMode.ForRead) as BlockTableRecord) is BlockTableRecord blockTableRecord)
+                    if (tr.GetObject(currentSpaceId, OpenMode.ForRead) is BlockTableRecord blockTableRecord)
                         targetInsUnits = (short)blockTableRecord.Units;
                     else
                         targetInsUnits = (short)Active.Database.Insunits;

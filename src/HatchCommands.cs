@@ -79,7 +79,7 @@ namespace CadDash
                 {
                     // Non-polyline ids are skipped rather than failing, since a preselection can
                     // bypass the type filter.
-                    var polyline = (transaction.GetObject(selectionId, OpenMode.ForRead) as Entity) as Polyline;
+                    var polyline = transaction.GetObject(selectionId, OpenMode.ForRead) as Polyline;
                     if (polyline == null)
                         continue;
 
@@ -106,7 +106,6 @@ namespace CadDash
 
                     //Filter only for Polyline
                     List<Polyline> allResultingPolylines = combinedPolylines
-                        .Cast<DBObject>()
                         .OfType<Polyline>()
                         .ToList();
 

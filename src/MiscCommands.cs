@@ -61,11 +61,11 @@ namespace CadDash
 				{
 					ObjectId currentSpaceId = Active.Database.CurrentSpaceId;
 					BlockTableRecord blockTableRecord = tr.GetObject(currentSpaceId, OpenMode.ForRead) as BlockTableRecord;
-					targetUnits = ((blockTableRecord != null) ? ((short)(int)blockTableRecord.Units) : ((short)(int)Active.Database.Insunits));
+					targetUnits = (blockTableRecord != null) ? (short)blockTableRecord.Units : (short)Active.Database.Insunits;
 				}
 				else
 				{
-					targetUnits = (short)(int)Active.Database.Insunits;
+					targetUnits = (short)Active.Database.Insunits;
 				}
 				double scale = InsUnitsScale.Get(sourceUnits, targetUnits);
 				blockReference.ScaleFactors = new Scale3d(scale, scale, scale);

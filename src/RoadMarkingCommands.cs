@@ -155,8 +155,7 @@ namespace CadDash
 
                 foreach (ObjectId id in selRes.Value.GetObjectIds())
                 {
-                    if (transaction.GetObject(id, OpenMode.ForRead) is Entity entity &&
-                        entity is Polyline polyline)
+                    if (transaction.GetObject(id, OpenMode.ForRead) is Polyline polyline)
                     {
                         // Set the new linetype for the polyline
                         polyline.UpgradeOpen();
@@ -270,7 +269,7 @@ namespace CadDash
                         // runs inside the same transaction.
                         CommandUtilites.AddEntityToCurrentSpace(offsetPolyline, transaction);
                         if (((LinetypeTable)transaction.GetObject(
-                                                                Active.Database.LinetypeTableId, OpenMode.ForRead) as LinetypeTable).Has(lineType))
+                                                                Active.Database.LinetypeTableId, OpenMode.ForRead)).Has(lineType))
                         {
                             offsetPolyline.Linetype = lineType;
                         }

@@ -231,7 +231,7 @@ namespace CadDash
             Active.UsingLockedTransaction(transaction =>
             {
                 Matrix3d ucs = Active.Editor.CurrentUserCoordinateSystem;
-                using Autodesk.AutoCAD.DatabaseServices.Line line = new Autodesk.AutoCAD.DatabaseServices.Line();
+                using Line line = new Line();
                 // The picked point is in UCS coordinates. Transforming it gives the WCS point that
                 // database entities need.
                 line.StartPoint = ppr.Value.TransformBy(ucs);
@@ -391,7 +391,7 @@ namespace CadDash
                     .Where((id) =>
                     {
                         Entity ent = tr.GetObject(id, OpenMode.ForRead) as Entity;
-                        return ent is Viewport || ent is Autodesk.AutoCAD.DatabaseServices.Table;
+                        return ent is Viewport || ent is Table;
                     })
                     .ToArray())
                 {
