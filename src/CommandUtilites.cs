@@ -89,8 +89,7 @@ namespace CadDash
 
         public static void AddEntityToCurrentSpace(Entity entity, Transaction transaction)
         {
-            ObjectId blockTableRecordSpaceId = Active.Database.CurrentSpaceId;
-            AddEntityToSpace(entity, blockTableRecordSpaceId, transaction);
+            AddEntityToSpace(entity, Active.Database.CurrentSpaceId, transaction);
         }
 
         public static void AddEntityToSpace(Entity entity, ObjectId spaceId, Transaction transaction)
@@ -140,12 +139,8 @@ namespace CadDash
 
             if (!entityExtensionDictionary.Contains(key))
             { throw new TransactionAbortedException("Entity's extension dictionary does not contain key."); }
-            DBObject dbObjectResult = transaction.GetObject(entityExtensionDictionary.GetAt(key), OpenMode.ForRead);
-            Xrecord XrecordResult = dbObjectResult as Xrecord;
-            ResultBuffer resultBuffer = XrecordResult.Data;
-            TypedValue[] typedValues = resultBuffer.AsArray();
-            string result = typedValues[0].Value.ToString();
-            return result;
+            Xrecord xrecord = transaction.GetObject(entityExtensionDictionary.GetAt(key), OpenMode.ForRead) as Xrecord;
+            return xrecord.Data.AsArray()[0].Value.ToString();
         }
 
         public static List<AttributeDefinition> GetBlockAttributeDefinitions(BlockTableRecord blockDefinition)

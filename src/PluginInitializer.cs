@@ -16,18 +16,15 @@ namespace CadDash
 			// nowhere. The language only gets a default when it is empty.
 			if (Settings.Default.StreetSignFilePath == "" || !Directory.Exists(Settings.Default.StreetSignFilePath))
 			{
-				string streetSignFilePath = Path.Combine(GetBundleFolder(), "EESTI");
-				Settings.Default.StreetSignFilePath = streetSignFilePath;
+				Settings.Default.StreetSignFilePath = Path.Combine(GetBundleFolder(), "EESTI");
 			}
 			if (Settings.Default.LineTypeFilePath == "" || !File.Exists(Settings.Default.LineTypeFilePath))
 			{
-				string lineTypeFilePath = Path.Combine(GetBundleFolder(), "EESTI", "jooned.lin");
-				Settings.Default.LineTypeFilePath = lineTypeFilePath;
+				Settings.Default.LineTypeFilePath = Path.Combine(GetBundleFolder(), "EESTI", "jooned.lin");
 			}
 			if (Settings.Default.LineWidthFilePath == "" || !File.Exists(Settings.Default.LineWidthFilePath))
 			{
-				string lineWidthFilePath = Path.Combine(GetBundleFolder(), "EESTI", "jooned_paksused.txt");
-				Settings.Default.LineWidthFilePath = lineWidthFilePath;
+				Settings.Default.LineWidthFilePath = Path.Combine(GetBundleFolder(), "EESTI", "jooned_paksused.txt");
 			}
 			if (Settings.Default.SelectedLanguageCultureName == "")
 			{
@@ -42,8 +39,7 @@ namespace CadDash
 
 		private static string GetBundleFolder()
 		{
-			string location = Assembly.GetExecutingAssembly().Location;
-			return Path.GetDirectoryName(location);
+			return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 		}
 
 		private async Task InitializeLicenseCheckAsync()

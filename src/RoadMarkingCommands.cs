@@ -317,24 +317,20 @@ namespace CadDash
         }
         public static string GetSelectedRoadLineType()
         {
-            string selectedLineType = null;
-
             // A selection made in the GUI is used only once. The flag is cleared so the next
             // command opens the selector window.
             if (CommandContext.RunFromGui)
             {
                 CommandContext.RunFromGui = false;
-                selectedLineType = CommandContext.SelectedLineType;
-                return selectedLineType;
+                return CommandContext.SelectedLineType;
             }
 
             var selector = new RoadLineSelectorWindow();
             // A closed or cancelled dialog returns null, which the callers treat as no line type
             // selected.
             if (Application.ShowModalWindow(selector) != true)
-                return selectedLineType;
-            selectedLineType = selector.SelectedRoadLineItem.Name;
-            return selectedLineType;
+                return null;
+            return selector.SelectedRoadLineItem.Name;
         }
 
 

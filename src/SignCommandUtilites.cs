@@ -88,10 +88,8 @@ namespace CadDash
                         continue;
                     }
 
-                    // Set the base point to the end point that is farthest from the sign's origin.
-                    Point3d basePoint = distanceToStart > distanceToEnd ? lineStartPoint : lineEndPoint;
-
-                    return basePoint;
+                    // The base point is the end point that is farthest from the sign's origin.
+                    return distanceToStart > distanceToEnd ? lineStartPoint : lineEndPoint;
                 }
 
                 // A sign whose TOP point sits on this sign's origin is the one below it in the
@@ -110,8 +108,7 @@ namespace CadDash
                         // and make a recursive call with that sign
                         visitedSigns.Add(connectedSign.ObjectId);
 
-                        Point3d basePoint = GetSignStackBasePoint(connectedSign, tr, tolerance, visitedSigns);
-                        return basePoint;
+                        return GetSignStackBasePoint(connectedSign, tr, tolerance, visitedSigns);
 
                     }
                 }
@@ -129,21 +126,18 @@ namespace CadDash
              List<Constants.SignCategoryName> categoriesFilter = null,
              List<Constants.SignCategoryName> excludingCategoriesFilter = null)
         {
-            SignItems.SignItem selectedItem = null;
-
             if(CommandContext.RunFromGui == true)
             {
                 CommandContext.RunFromGui = false;
-                selectedItem = CommandContext.SelectedSignItem;
-                return selectedItem;
+                return CommandContext.SelectedSignItem;
             }
             SignSelectorWindow window = new SignSelectorWindow(categoriesFilter,excludingCategoriesFilter);
             // Show the window as a modal dialog
             if (Application.ShowModalWindow(window) == true)
             {
-                selectedItem = window.SelectedSignItem;
+                return window.SelectedSignItem;
             }
-            return selectedItem;
+            return null;
         }
         public static BlockReference PlaceSignPostUsingJig(Scale3d scaleFactors, Transaction tr)
         {

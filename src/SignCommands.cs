@@ -224,8 +224,7 @@ namespace CadDash
         {
             if (!CommandUtilites.RequireUsable(Active.Editor)) return;
 
-            PromptPointResult ppr;
-            ppr = Active.Editor.GetPoint("\nSpecify line start point: ");
+            PromptPointResult ppr = Active.Editor.GetPoint("\nSpecify line start point: ");
             if (ppr.Status != PromptStatus.OK) return;
 
             Active.UsingLockedTransaction(transaction =>
@@ -366,7 +365,6 @@ namespace CadDash
         private static void CreateSignReportLayout(SignReportData reportData)
         {
             //create new layout or use existing if already exists
-            Database db = Active.Database;
             string newLayoutName = "Sign Report";
 
             Active.UsingLockedTransaction(tr =>
