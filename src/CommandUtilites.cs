@@ -120,9 +120,9 @@ namespace CadDash
             { entity.CreateExtensionDictionary(); }
 
             DBDictionary entityExtensionDictionary = transaction.GetObject(entity.ExtensionDictionary, OpenMode.ForWrite) as DBDictionary;
-            Xrecord Record = new Xrecord() { Data = new ResultBuffer(new TypedValue((int)DxfCode.Text, value)) };
-            entityExtensionDictionary.SetAt(key, Record);
-            transaction.AddNewlyCreatedDBObject(Record, true);
+            Xrecord record = new Xrecord() { Data = new ResultBuffer(new TypedValue((int)DxfCode.Text, value)) };
+            entityExtensionDictionary.SetAt(key, record);
+            transaction.AddNewlyCreatedDBObject(record, true);
         }
 
         /// <summary>
@@ -211,12 +211,12 @@ namespace CadDash
             HashSet<string> result = new HashSet<string>();
 
             // Use SelectImplied to check for pre-selection
-            PromptSelectionResult result1 = Active.Editor.SelectImplied();
+            PromptSelectionResult impliedSelection = Active.Editor.SelectImplied();
 
-            if (result1.Status == PromptStatus.OK)
+            if (impliedSelection.Status == PromptStatus.OK)
             {
                 // If there are pre-selected entities, add their types to the HashSet
-                foreach (SelectedObject selectedObject in result1.Value)
+                foreach (SelectedObject selectedObject in impliedSelection.Value)
                 {
                     // Duplicate class names are stored once.
                     result.Add(selectedObject.ObjectId.ObjectClass.Name);
@@ -235,7 +235,7 @@ namespace CadDash
             List<Entity> result = new List<Entity>();
 
             // Get the space that owns the block reference to access its entities
-            BlockTableRecord blockDef = (BlockTableRecord)tr.GetObject(br.OwnerId, OpenMode.ForRead);
+            BlockTableRecord ownerSpace = (BlockTableRecord)tr.GetObject(br.OwnerId, OpenMode.ForRead);
 
             // Get the block reference's origin point
             Point3d origin = br.Position;
@@ -247,7 +247,7 @@ namespace CadDash
             );
 
             // Iterate through the entities in the owner space
-            foreach (ObjectId entId in blockDef)
+            foreach (ObjectId entId in ownerSpace)
             {
                 // Without this skip the reference would always match its own origin.
                 if (entId == br.ObjectId) continue; // Skip checking the BlockReference itself

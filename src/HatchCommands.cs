@@ -48,21 +48,21 @@ namespace CadDash
                 }
             }
 
-            var pd = new PromptDoubleOptions("\nSpecify hatch width: ")
+            var widthOptions = new PromptDoubleOptions("\nSpecify hatch width: ")
             {
                 AllowNegative = false,
                 AllowZero = false,
                 DefaultValue = 1.0
             };
-            var offSetDistres = Active.Editor.GetDouble(pd);
-            if (offSetDistres.Status != PromptStatus.OK)
+            var widthResult = Active.Editor.GetDouble(widthOptions);
+            if (widthResult.Status != PromptStatus.OK)
             {
                 Active.WriteMessage("\nOperation canceled or invalid offset distance.");
                 return;
             }
             // The strip is centred on the polyline, so each side is offset by half the width; a
             // width of 3 gives offsets of +1.5 and -1.5.
-            var offsetDistance = offSetDistres.Value / 2;
+            var offsetDistance = widthResult.Value / 2;
 
             var keepPolylineKeywords = new PromptKeywordOptions("\nKeep the original polyline? [Yes/No]: ", "Yes No")
             {

@@ -57,10 +57,10 @@ namespace CadDash
                 }
             });
         }
-        internal static Dictionary<string, double> LoadLineWidths(string WidthsFilePath)
+        internal static Dictionary<string, double> LoadLineWidths(string widthsFilePath)
         {
             Dictionary<string, double> ret = new Dictionary<string, double>();
-            foreach (string line in File.ReadLines(WidthsFilePath))
+            foreach (string line in File.ReadLines(widthsFilePath))
             {
                 // The widths file uses the same "*name,value" layout as a linetype header. A value
                 // that does not parse skips the line. A repeated name keeps the last value read.
@@ -162,7 +162,7 @@ namespace CadDash
                         polyline.Linetype = lineType;
                         // A linetype with no listed width sets every vertex width to 0.0, which
                         // removes any widths the polyline had before.
-                        double currentLineStartWidth = lineWidths.TryGetValue(lineType, out double oriCurrentLineStartWidth) ? oriCurrentLineStartWidth : 0.0;
+                        double currentLineStartWidth = lineWidths.TryGetValue(lineType, out double listedWidth) ? listedWidth : 0.0;
                         // Both widths are set at every vertex so each segment keeps a constant
                         // width.
                         for (int i = 0; i < polyline.NumberOfVertices; i++)

@@ -29,7 +29,7 @@ namespace CadDash
         //
         // NOTE: CommandMethod has overloads where you can provide helpid and
         // context menu.
-        // Use the CD_ prefix to avoid conflicting with anotherxaml application.
+        // Use the CD_ prefix to avoid conflicting with another application.
         [CommandMethod("CD_SignPostAndSign")]
         public static void InsertPostAndSign()
         {

@@ -47,8 +47,8 @@ namespace CadDash
         /// applied before the exclude filter, and a null filter means no filtering.
         /// </summary>
         public static List<SubCategory> GetSignCategories(
-            List<Constants.SignCategoryName> CategoriesFilter = null,
-            List<Constants.SignCategoryName> ExcludingCategoriesFilter = null)
+            List<Constants.SignCategoryName> categoriesFilter = null,
+            List<Constants.SignCategoryName> excludingCategoriesFilter = null)
         {
             var categories = new List<SubCategory>();
             string rootFolder = Properties.Settings.Default.StreetSignFilePath;
@@ -66,12 +66,12 @@ namespace CadDash
                 {
                     continue;
                 }
-                if (CategoriesFilter != null && CategoriesFilter.Contains(currentCategory) == false)
+                if (categoriesFilter != null && categoriesFilter.Contains(currentCategory) == false)
                 {
                     continue;
                 }
 
-                if (ExcludingCategoriesFilter != null && ExcludingCategoriesFilter.Contains(currentCategory) == true) { continue; }  
+                if (excludingCategoriesFilter != null && excludingCategoriesFilter.Contains(currentCategory) == true) { continue; }  
 
                 var subFolderPaths = Directory.GetDirectories(categoryName);
                 foreach (string subCategoryName in subFolderPaths)
