@@ -33,7 +33,7 @@ namespace CadDash
 
                 // Select one or more polylines
                 var filter = new SelectionFilter(
-                    new TypedValue[] { new TypedValue(0, "LWPOLYLINE") }
+                    new TypedValue[] { new TypedValue((int)DxfCode.Start, "LWPOLYLINE") }
                     );
                 var prompt = new PromptSelectionOptions
                 {

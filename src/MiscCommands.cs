@@ -53,7 +53,7 @@ namespace CadDash
 				BlockReference blockReference = new BlockReference(Point3d.Origin, internalBlockDefinition);
 				// Code 6 maps to 1.0 in ToMetres, so the block is treated as drawn in metres. In a
 				// millimetre drawing the scale becomes 1000.
-				int sourceUnits = 6;
+				int sourceUnits = (int)UnitsValue.Meters;
 				int targetUnits;
 				// In the block editor the edited block's own units decide the scale. If the
 				// current space isn't a block record, the drawing's Insunits is used.

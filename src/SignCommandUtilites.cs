@@ -31,7 +31,7 @@ namespace CadDash
             Line line = new Line(p1, p2);
             CommandUtilites.PutOnLayer(line, Settings.Default.SignpostLayer, tr);
             CommandUtilites.AddEntityToCurrentSpace(line, tr);
-            CommandUtilites.AddXrecord(line, "Type", "SignConnectionLine", tr);
+            CommandUtilites.AddXrecord(line, Constants.TypeIdentifierKey, Constants.ConnectionLineIdentifier, tr);
         }
 
         // Method to get the top point of a sign
@@ -69,7 +69,7 @@ namespace CadDash
                 Line validLine = signOrPost as Line;
                 // A connection line means this sign hangs from a post, so the far end of the line
                 // is the post position and the search stops here.
-                if (validLine != null && CommandUtilites.GetXrecord(signOrPost, "Type", tr) == "SignConnectionLine")
+                if (validLine != null && CommandUtilites.GetXrecord(signOrPost, Constants.TypeIdentifierKey, tr) == Constants.ConnectionLineIdentifier)
                 {
                     // Check if the checked sign's position overlaps with LineStartPoint or LineEndPoint.
                     Point3d lineStartPoint = validLine.StartPoint;
@@ -96,7 +96,7 @@ namespace CadDash
                 // stack, so the search continues downward from that sign.
                 var connectedSign = signOrPost as BlockReference;
                 Point3d topPoint;
-                if (connectedSign != null && CommandUtilites.GetXrecord(connectedSign, "Type", tr) == "Sign" &&
+                if (connectedSign != null && CommandUtilites.GetXrecord(connectedSign, Constants.TypeIdentifierKey, tr) == Constants.SignIdentifier &&
                     GetSignTopPoint(connectedSign, tr, out topPoint))
                 {
                     bool previousSignIsAlignedWithNewSign = sign.Position.DistanceTo(topPoint) <= tolerance;
@@ -183,7 +183,7 @@ namespace CadDash
                 throw new TransactionAbortedException("Couldn't set sign post rotation");
             }
             CommandUtilites.PutOnLayer(signpostRef, Settings.Default.SignpostLayer, tr);
-            CommandUtilites.AddXrecord(signpostRef, "Type", "Signpost", tr);
+            CommandUtilites.AddXrecord(signpostRef, Constants.TypeIdentifierKey, Constants.SignpostIdentifier, tr);
             return signpostRef;
         }
         public static BlockReference AddSignToPostUsingJig(Scale3d scaleFactors, SignItems.SignItem signItem, BlockReference postReference, Transaction tr)
@@ -213,7 +213,7 @@ namespace CadDash
             }
 
             CommandUtilites.PutOnLayer(signBlockRef, Settings.Default.SignLayer, tr);
-            CommandUtilites.AddXrecord(signBlockRef, "Type", Constants.SignCategories[signItem.Category].Identifer, tr);
+            CommandUtilites.AddXrecord(signBlockRef, Constants.TypeIdentifierKey, Constants.SignCategories[signItem.Category].Identifer, tr);
             // The line runs from the post position to the sign position, and the stack base lookup
             // relies on that.
             SignCommandUtilites.CreateSignConnectionLine(postReference.Position, signBlockRef.Position, tr);
@@ -247,7 +247,7 @@ namespace CadDash
                 throw new TransactionAbortedException("Couldn't set sign rotation");
             }
             CommandUtilites.PutOnLayer(signBlockRef, Settings.Default.SignLayer, tr);
-            CommandUtilites.AddXrecord(signBlockRef, "Type", Constants.SignCategories[signItem.Category].Identifer, tr);
+            CommandUtilites.AddXrecord(signBlockRef, Constants.TypeIdentifierKey, Constants.SignCategories[signItem.Category].Identifer, tr);
             return signBlockRef;
         }
 
@@ -271,7 +271,7 @@ namespace CadDash
                 throw new TransactionAbortedException("Couldn't set marker post position");
             }
             CommandUtilites.PutOnLayer(signBlockRef, Settings.Default.SignLayer, tr);
-            CommandUtilites.AddXrecord(signBlockRef, "Type", Constants.SignCategories[signItem.Category].Identifer, tr);
+            CommandUtilites.AddXrecord(signBlockRef, Constants.TypeIdentifierKey, Constants.SignCategories[signItem.Category].Identifer, tr);
             return signBlockRef;
         }
 
@@ -295,7 +295,7 @@ namespace CadDash
                 throw new TransactionAbortedException("Couldn't set sign position");
             }
             CommandUtilites.PutOnLayer(signBlockRef, Settings.Default.SignLayer, tr);
-            CommandUtilites.AddXrecord(signBlockRef, "Type", Constants.SignCategories[signElement.Category].Identifer, tr);
+            CommandUtilites.AddXrecord(signBlockRef, Constants.TypeIdentifierKey, Constants.SignCategories[signElement.Category].Identifer, tr);
             return signBlockRef;
         }
 
@@ -325,7 +325,7 @@ namespace CadDash
                 explodedEntities[i].Dispose();
             CommandUtilites.AddEntityToCurrentSpace(textEntity, tr);
             CommandUtilites.PutOnLayer(textEntity, Settings.Default.SignLayer, tr);
-            CommandUtilites.AddXrecord(textEntity, "Type", Constants.SignCategories[signElement.Category].Identifer, tr);
+            CommandUtilites.AddXrecord(textEntity, Constants.TypeIdentifierKey, Constants.SignCategories[signElement.Category].Identifer, tr);
 
             // Delete the original BlockReference
             signTextBlockRef.Erase();

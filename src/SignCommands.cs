@@ -179,7 +179,7 @@ namespace CadDash
 
                 // If the picked block is a post, the new sign is placed with a jig. If it is a
                 // sign, the new sign is stacked directly on that sign's TOP point with no jig.
-                if (CommandUtilites.GetXrecord(otherSignBlock, "Type", transaction) == "Signpost")
+                if (CommandUtilites.GetXrecord(otherSignBlock, Constants.TypeIdentifierKey, transaction) == Constants.SignpostIdentifier)
                 {
                     SignCommandUtilites.AddSignToPostUsingJig(new Scale3d(Properties.Settings.Default.SignScale), signItem, otherSignBlock, transaction);
                     return;
@@ -214,7 +214,7 @@ namespace CadDash
                 // The "Type" = "Sign" tag is what GenerateSignReport and later AddSign calls look
                 // for. Without it, this sign would be left out of the report and could not be
                 // stacked onto.
-                CommandUtilites.AddXrecord(br, "Type", "Sign", transaction);
+                CommandUtilites.AddXrecord(br, Constants.TypeIdentifierKey, Constants.SignIdentifier, transaction);
             });
         }
 
@@ -296,7 +296,7 @@ namespace CadDash
                     // treats these blocks as non-signs instead of letting the whole report fail.
                     try
                     {
-                        xrecordValue = CommandUtilites.GetXrecord(blockInsert, "Type", transaction);
+                        xrecordValue = CommandUtilites.GetXrecord(blockInsert, Constants.TypeIdentifierKey, transaction);
                     }
                     catch
                     {
@@ -306,7 +306,7 @@ namespace CadDash
 
                     // Only blocks tagged "Sign" are reported. Signposts and untagged blocks are
                     // skipped.
-                    if (xrecordValue != "Sign") continue;
+                    if (xrecordValue != Constants.SignIdentifier) continue;
 
                     // Each sign is reported at the base of its stack rather than at its own
                     // insertion point, so all signs stacked on one post share the same

@@ -110,7 +110,7 @@ namespace CadDash
                             }
                             // All previews share one folder, so signs with the same name in
                             // different categories get the same image.
-                            string tentativeImagePath = Path.Combine(rootFolder,"_Images",fileNameWithoutExt + ".png");
+                            string tentativeImagePath = Path.Combine(rootFolder,Constants.ImagesFolder,fileNameWithoutExt + ".png");
                             string imagePath = null;
                             if(File.Exists(tentativeImagePath)== true)
                             {
