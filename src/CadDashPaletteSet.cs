@@ -3,7 +3,6 @@ using System;
 using Autodesk.AutoCAD.Windows;
 using Autodesk.AutoCAD.Runtime;
 using System.Windows;
-using System.Drawing;
 using Size = System.Drawing.Size;
 
 namespace CadDash

@@ -1,12 +1,6 @@
-using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using System.Net.Http;
-using System.Runtime.Remoting.Messaging;
-using System.Security.Cryptography;
-using System.Text.Json;
 using System.Windows;
-using MdXaml;
 using static CadDash.RoadLineItems;
 
 namespace CadDash

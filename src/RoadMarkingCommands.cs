@@ -1,17 +1,12 @@
-using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
-using Exception = System.Exception;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Windows;
-using static CadDash.SignItems;
 using System.IO;
-using System.Linq;
 using CadDash.Properties;
 
 namespace CadDash

@@ -1,14 +1,9 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Collections.Generic;
-using System.Windows;
-using System.Windows.Interop;
-using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
-using Autodesk.AutoCAD.Windows;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Autodesk.AutoCAD.EditorInput;
 using CadDash.Properties;
