@@ -13,7 +13,7 @@ namespace CadDash
         private static MainGUI _mainGUI = null;
         private const string name = "CadDash"; // Should not contain spaces
         private const string showCommand = "CD_DrawGUI";
-        private static System.Guid guid = new System.Guid("aed518dc-a6b3-4905-b42d-a438a9b974da");
+        private static Guid guid = new Guid("aed518dc-a6b3-4905-b42d-a438a9b974da");
 
         /// <summary>
         /// Palette name, command and GUID together identify this palette set, and AutoCAD restores

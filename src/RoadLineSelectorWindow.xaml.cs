@@ -49,8 +49,8 @@ namespace CadDash
             this.RoadLineItems = new ObservableCollection<RoadLineItem>(CadDash.RoadLineItems.GetRoadLineItems(CadDash.Properties.Settings.Default.LineTypeFilePath));
             this.DataContext = this;
 
-            var width = System.Windows.SystemParameters.PrimaryScreenWidth;
-            var height = System.Windows.SystemParameters.PrimaryScreenHeight;
+            var width = SystemParameters.PrimaryScreenWidth;
+            var height = SystemParameters.PrimaryScreenHeight;
 
 
             // Scales against a 2560x1440 reference screen. A 1920x1080 primary screen gives 0.75

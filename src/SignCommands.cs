@@ -199,7 +199,7 @@ namespace CadDash
                 // definition by catalogue name.
                 if(Constants.SignCategories[signItem.Category].Editable)
                 {
-                    blockName = $"{signItem.Name}_{System.Guid.NewGuid():N}";
+                    blockName = $"{signItem.Name}_{Guid.NewGuid():N}";
                 }
 
                 BlockReference br = CommandUtilites.ImportScaledBlock(new Scale3d(Properties.Settings.Default.SignScale), signItem.FilePath, blockName);
