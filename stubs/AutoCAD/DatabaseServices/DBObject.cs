@@ -266,11 +266,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (newValue.Database == null)
                 db.Add(newValue, ObjectId);
             newValue.OwnerId = ObjectId;
-            if (Contains(searchKey))
+            // Looked up once: an erased entry no longer counts as present.
+            int index = IndexOf(searchKey);
+            if (index >= 0)
             {
-                if (GetAt(searchKey) != newValue.ObjectId)
-                    GetAt(searchKey).Object.Erase();
-                entries.RemoveAt(IndexOf(searchKey));
+                if (entries[index].Value != newValue.ObjectId)
+                    entries[index].Value.Object.Erase();
+                entries.RemoveAt(index);
             }
             entries.Add(new DBDictionaryEntry(searchKey, newValue.ObjectId));
             return newValue.ObjectId;
