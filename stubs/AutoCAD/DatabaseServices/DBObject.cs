@@ -206,13 +206,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class TextStyleTable : SymbolTable { }
     public class LayerTableRecord : SymbolTableRecord { }
     public class TextStyleTableRecord : SymbolTableRecord { }
-
-    public class LinetypeTableRecord : SymbolTableRecord
-    {
-        public string AsciiDescription { get; set; } = "";
-        /// <summary>The summed lengths of the dashes and gaps.</summary>
-        public double PatternLength { get; set; }
-    }
+    public class LinetypeTableRecord : SymbolTableRecord { }
 
     /// <summary>A block definition or a space: an owner of entities.</summary>
     public class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>

@@ -1,7 +1,6 @@
 // Stands in for AutoCAD's .NET API (Database, transactions, layouts, HostApplicationServices).
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using Autodesk.AutoCAD.Geometry;
@@ -107,23 +106,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>Reads an ASCII DXF file (no DWG reader exists here).</summary>
         public void ReadDwgFile(string fileName, FileOpenMode mode, bool allowCPConversion, string password) => Dxf.DxfReader.Read(this, fileName);
 
-        /// <summary>Adds the named linetype (case-insensitive) from a .lin file: "*name,description" and its "A,dash,gap,..." line.</summary>
+        /// <summary>Adds the named linetype (case-insensitive) from its "*name,description" line in a .lin file.</summary>
         public void LoadLineTypeFile(string lineTypeName, string fileName)
         {
-            string[] lines = File.ReadAllLines(fileName).Select(l => l.Trim()).ToArray();
-            int i = Array.FindIndex(lines, l => l.StartsWith("*") && l.IndexOf(',') > 1 &&
+            string line = File.ReadAllLines(fileName).Select(l => l.Trim()).FirstOrDefault(l => l.StartsWith("*") && l.IndexOf(',') > 1 &&
                 string.Equals(l.Substring(1, l.IndexOf(',') - 1).Trim(), lineTypeName, StringComparison.OrdinalIgnoreCase));
-            if (i < 0)
+            if (line == null)
                 throw new Runtime.Exception("eUndefinedLineType");
-            int comma = lines[i].IndexOf(',');
-            // The dashes and gaps of the "A,..." line that follows; bracketed text or shape elements don't count.
-            string[] pattern = i + 1 < lines.Length && lines[i + 1].StartsWith("A") ? lines[i + 1].Split(',') : new string[0];
-            Table(LinetypeTableId).Add(new LinetypeTableRecord
-            {
-                Name = lines[i].Substring(1, comma - 1).Trim(),
-                AsciiDescription = lines[i].Substring(comma + 1).Trim(),
-                PatternLength = pattern.Sum(s => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? Math.Abs(d) : 0)
-            });
+            Table(LinetypeTableId).Add(new LinetypeTableRecord { Name = line.Substring(1, line.IndexOf(',') - 1).Trim() });
         }
 
         /// <summary>

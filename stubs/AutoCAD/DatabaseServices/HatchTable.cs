@@ -158,8 +158,5 @@ namespace Autodesk.AutoCAD.DatabaseServices
             table.attributeValues.RemoveAll(a => a.Cell == index && a.Definition == attdefId);
             table.attributeValues.Add((index, attdefId, value));
         }
-
-        public string GetBlockAttributeValue(ObjectId attdefId) =>
-            table.attributeValues.Where(a => a.Cell == index && a.Definition == attdefId).Select(a => a.Value).FirstOrDefault() ?? ((DBText)attdefId.Object).TextString;
     }
 }

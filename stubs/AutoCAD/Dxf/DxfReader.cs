@@ -67,7 +67,7 @@ namespace Autodesk.AutoCAD.Dxf
                     attributesOwner = null;
                 else if (section == "TABLES" && (type == "LAYER" || type == "LTYPE" || type == "STYLE") && Value(record, 2) != null)
                     Ensure(type == "LAYER" ? db.LayerTableId : type == "LTYPE" ? db.LinetypeTableId : db.TextStyleTableId, Value(record, 2),
-                        () => type == "LAYER" ? new LayerTableRecord() : type == "LTYPE" ? new LinetypeTableRecord { AsciiDescription = Value(record, 3) ?? "" } : (SymbolTableRecord)new TextStyleTableRecord());
+                        () => type == "LAYER" ? new LayerTableRecord() : type == "LTYPE" ? new LinetypeTableRecord() : (SymbolTableRecord)new TextStyleTableRecord());
                 else if (section == "OBJECTS")
                     ReadObject(type, record);
                 else if ((section == "ENTITIES" || section == "BLOCKS") && ReadEntity(type, record) is Entity entity)

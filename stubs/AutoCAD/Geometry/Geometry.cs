@@ -83,8 +83,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         public static Matrix3d Identity => default;
         public static Matrix3d Displacement(Vector3d v) => new Matrix3d(new[] { 1, 0, 0, v.X, 0, 1, 0, v.Y, 0, 0, 1, v.Z, 0, 0, 0, 1 });
-        public static Matrix3d Scaling(double factor, Point3d center) =>
-            Displacement(center.GetAsVector()) * Scale(factor, factor, factor) * Displacement(-center.GetAsVector());
         internal static Matrix3d Scale(double x, double y, double z) => new Matrix3d(new[] { x, 0, 0, 0, 0, y, 0, 0, 0, 0, z, 0, 0, 0, 0, 1 });
 
         /// <summary>Counter-clockwise (seen from the axis' tip) about the axis through center.</summary>

@@ -10,15 +10,10 @@ namespace Autodesk.AutoCAD.Windows
         // Kept as object, so that a palette set class can load (if not show) where WPF is missing.
         private readonly List<object> palettes = new List<object>();
 
-        public PaletteSet(string name, string cmd, Guid toolID)
-        {
-            Name = name;
-        }
+        public PaletteSet(string name, string cmd, Guid toolID) { }
 
-        public string Name { get; set; }
         public bool Visible { get; set; }
         public System.Drawing.Size Size { get; set; }
-        public int Count => palettes.Count;
 
         public void AddVisual(string name, Visual control) => palettes.Add(control);
 
